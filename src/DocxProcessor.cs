@@ -666,9 +666,10 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
                     if (!firtNode && ReportSettings.GetBool("DetailPageBreak"))
                     {
-                        // add page break
-                        XmlElement xmlElement = docx.CreateElement("w", "br", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                        xmlElement.SetAttribute("type", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "page");
+                        // add page break, inside a run since a paragraph cannot hold a break directly
+                        XmlElement xmlElement = docx.CreateElement("w", "r", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
+                        XmlElement pageBreak = (XmlElement)xmlElement.AppendChild(docx.CreateElement("w", "br", "http://schemas.openxmlformats.org/wordprocessingml/2006/main"));
+                        pageBreak.SetAttribute("type", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "page");
                         this.Replace(docx, node, xmlTagLookup, xmlElement, language, languageLookup);
                     }
                     else
