@@ -252,6 +252,13 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 stream.SetLength(0);
                 partXml.Save(stream);
             }
+            // Mono's package writes the core properties it read when opened over their part when it
+            // is closed, so it gets the new title and description as well.
+            if (partUri == Contextex.DocumentCoreProperties)
+            {
+                package.PackageProperties.Title = partXml.SelectSingleNode("/cp:coreProperties/dc:title", Namespaces.NamespaceManager).InnerText;
+                package.PackageProperties.Description = partXml.SelectSingleNode("/cp:coreProperties/dc:description", Namespaces.NamespaceManager).InnerText;
+            }
         }
 
         
