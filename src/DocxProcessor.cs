@@ -3548,7 +3548,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             // customXmlPr
             foreach (XmlNode removeNode in nodeToSearch.SelectNodes(".//w:customXmlPr", Namespaces.NamespaceManager))
             {
-                this.RemoveNode(docx, removeNode);
+                removeNode.ParentNode.RemoveChild(removeNode);
             }
         }
 

@@ -4,6 +4,7 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using System.Xml;
 using NUnit.Framework;
 using Selmetra.Thermography.SmartView.Base.Language;
 using Selmetra.Thermography.SmartView.CoreClasses;
@@ -93,6 +94,25 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             StringAssert.DoesNotContain("Phase A", document);
             StringAssert.DoesNotContain("Markers", document);
             StringAssert.DoesNotContain(">Location<", document);
+        }
+
+        [Test]
+        public void LoneTagWithAttributesIsFilled()
+        {
+            string template = TestReports.Output("lone_tag_template.docx");
+            File.Copy(TestReports.Basic, template);
+            using (PackageHelper package = new PackageHelper(template))
+            {
+                XmlDocument document = package.GetDocPart(PackageHelper.Contextex.Document);
+                XmlNode tag = document.SelectSingleNode("//w:customXml[@w:element='IMAGE_BACKGROUND_TEMPERATURE']", Namespaces.NamespaceManager);
+                XmlNode lone = tag.ParentNode.CloneNode(false);
+                lone.AppendChild(tag.CloneNode(true)).SelectSingleNode(".//w:attr/@w:val", Namespaces.NamespaceManager).Value = "KELVIN";
+                tag.ParentNode.ParentNode.InsertAfter(lone, tag.ParentNode);
+                package.SetPart(PackageHelper.Contextex.Document, document);
+                package.Save(template);
+            }
+
+            StringAssert.Contains(">295.2 K<", new TestReports().Report(template, "lone_tag.docx", TestReports.Phase));
         }
 
         [Test]
