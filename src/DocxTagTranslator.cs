@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using Selmetra.Thermography.SmartView.Base.Language;
@@ -103,23 +104,22 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 				XmlDocument xmlDoc = package.GetDocPart(PackageHelper.Contextex.DocumentCoreProperties);
 
 				// set title property
-				XmlNode titleNode = xmlDoc.SelectSingleNode("/cp:coreProperties/dc:title", Namespaces.NamespaceManager);
-				// SelectSingleNode returns null when the core properties have no title element,
-				// and this assignment then throws; the template is expected to carry both dc:title
-				// and dc:description.
+				// A title or description element the core properties lack is added.
+				XmlNode titleNode = xmlDoc.SelectSingleNode("/cp:coreProperties/dc:title", Namespaces.NamespaceManager)
+					?? xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement(Prefixes.DocumentCore, "title", Namespaces.DocumentCore));
 				titleNode.InnerText = title;
 
 				// set description property
-				XmlNode descriptionNode = xmlDoc.SelectSingleNode("/cp:coreProperties/dc:description", Namespaces.NamespaceManager);
+				XmlNode descriptionNode = xmlDoc.SelectSingleNode("/cp:coreProperties/dc:description", Namespaces.NamespaceManager)
+					?? xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateElement(Prefixes.DocumentCore, "description", Namespaces.DocumentCore));
 				descriptionNode.InnerText = description;
 
 				package.SetPart(PackageHelper.Contextex.DocumentCoreProperties, xmlDoc);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				// The exception reaches the caller either way; no part is written back when either
-				// node is missing.
-				throw ex;
+				// The exception reaches the caller with its stack trace.
+				throw;
 			}
 		}
 
@@ -189,9 +189,10 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 					DocxProcessor localDocxProcessor = new DocxProcessor();
 					{
 						// Text runs of the form "!~<id>~!" are removed only after the page numbers
-						// are in.
+						// are in. The list is read whole first: it is read lazily, and a removed
+						// node would end it.
 						XmlNodeList hyperTags5 = node.SelectNodes(".//w:t", Namespaces.NamespaceManager);
-						foreach (XmlNode tag in hyperTags5)
+						foreach (XmlNode tag in hyperTags5.Cast<XmlNode>().ToList())
 						{
 							if (!string.IsNullOrEmpty(tag.InnerText) && tag.InnerText.StartsWith("!~") && tag.InnerText.EndsWith("~!"))
 							{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Packaging;
 using System.Xml;
 using NUnit.Framework;
 using Selmetra.Thermography.SmartView.CoreClasses;
@@ -50,6 +51,19 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             StringAssert.Contains("ko.xsd", TestReports.Part(output, PackageHelper.Contextex.DocumentSettings));
             Assert.AreEqual(4, TestReports.Count(TestReports.Part(output, PackageHelper.Contextex.Styles), "w:eastAsia=\"Gulim\""));
             Assert.AreEqual("기본", new DocxTagTranslator().GetDocumentProperties(output)[DocxTagTranslator.DocxProperties.Title]);
+        }
+
+        [Test]
+        public void TemplateWithoutDescriptionGetsOne()
+        {
+            string template = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "docx-tests-no-description")).FullName, "Basic.docx");
+            File.Copy(TestReports.Basic, template, true);
+            using (Package package = Package.Open(template, FileMode.Open, FileAccess.ReadWrite))
+                package.PackageProperties.Description = null;
+            string output = TestReports.Output("no_description_ko.docx");
+            new DocxTagTranslator().TranslateDocxToLanguage(template, "ko", output);
+
+            StringAssert.StartsWith("표지", new DocxTagTranslator().GetDocumentProperties(output)[DocxTagTranslator.DocxProperties.Description]);
         }
 
         [Test]
