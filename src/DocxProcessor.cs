@@ -412,7 +412,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         /// <param name="e"></param>
         protected override void OnDoWork(DoWorkEventArgs e)
         {
-            // Exceptions are swallowed here so the worker always completes; failures surface only
+            // Exceptions are caught here so the worker always completes; failures surface only
             // through ErrorMessage and WarningMessage copied into e.Result.
             try
             {
@@ -421,8 +421,9 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             catch (ThreadAbortException)
             {
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                this.ErrorMessage = ex.Message;
             }
             finally
             {
@@ -1342,7 +1343,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 instrText.SetAttribute("space", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "preserve");
                 // TC field text: the image name, \f C assigns it to list identifier C, \l "1"
                 // places it at level 1.
-                instrText.InnerXml = " TC \"" + imageName + "\" \\f C \\l \"1\" ";
+                instrText.InnerText = " TC \"" + imageName + "\" \\f C \\l \"1\" ";
                 node.AppendChild(instrText);
                 //<w:fldChar w:fldCharType="end"/>
                 fldChar = docx.CreateElement("w", "fldChar", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");

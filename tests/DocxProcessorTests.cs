@@ -116,6 +116,17 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         }
 
         [Test]
+        public void ImageNameWithMarkupIsWrittenAsText()
+        {
+            DocxProcessor processor = new TestReports().Processor(TestReports.Basic, TestReports.Output("markup_name.docx"),
+                TestReports.Image("markup_name.is2", "Name=Pump & Motor <2>", "Row=20 21", "Row=22 23"));
+            processor.ProcessDocument();
+
+            StringAssert.Contains("TC \"Pump &amp; Motor &lt;2&gt;\"", TestReports.Part(processor.OutputFileName, PackageHelper.Contextex.Document));
+            Assert.AreEqual("Pump & Motor <2>", processor.TocEntries[0].Name);
+        }
+
+        [Test]
         public void DetailPageBreakSeparatesImageSections()
         {
             TestReports settings = new TestReports();
@@ -164,6 +175,22 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             Assert.IsFalse(completed.Cancelled);
             Assert.AreEqual(string.Empty, completed.Result);
             Assert.IsTrue(File.Exists(processor.OutputFileName));
+        }
+
+        [Test]
+        public void FailedBackgroundRunReportsItsError()
+        {
+            DocxProcessor processor = new TestReports().Processor(TestReports.Basic, TestReports.Output("damaged.docx"),
+                TestReports.Image("damaged.is2", "Name=Damaged", "Row=20 hot"));
+            ManualResetEvent done = new ManualResetEvent(false);
+            bool cancelled = false;
+            processor.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e) { cancelled = e.Cancelled; done.Set(); };
+            processor.RunWorkerAsync();
+
+            Assert.IsTrue(done.WaitOne(60000));
+            Assert.IsTrue(cancelled);
+            Assert.IsNotEmpty(processor.ErrorMessage);
+            Assert.IsFalse(File.Exists(processor.OutputFileName));
         }
 
         [Test]

@@ -61,6 +61,16 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         }
 
         /// <summary>
+        /// Writes a stand-in image file of Key=Value lines.
+        /// </summary>
+        public static string Image(string name, params string[] lines)
+        {
+            string path = Output(name);
+            File.WriteAllLines(path, lines);
+            return path;
+        }
+
+        /// <summary>
         /// A processor joined as the desktop program joins it, on the stand-in engine.
         /// </summary>
         public DocxProcessor Processor(string template, string output, params string[] images)
