@@ -1596,13 +1596,13 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     Dictionary<string, object> request = this.RequestStart(find, language, image);
                     request.Add("UNITS", this.GetTempUnitFromNodeOrDefaultProperty(repeatingNode, language, languageLookup));
                     request.Add("REQUEST_SETTINGS", this.reportSettings);                 
-                    tables = this.RequestSendTable(request);
+                    tables = this.RequestSendTable(request) ?? new List<DataTable>();
 
                     // i only advances when a table is kept, so after a Remove the next table
                     // slides into index i; index just bounds the number of passes to the original
                     // count.
                     int i= 0;
-                    for(int index= 0; index < tables.Count;index++)
+                    for(int index= tables.Count; index > 0; index--)
                     {
                         DataTable table = tables[i];
                         if (table.Rows.Count == 0)
@@ -2470,9 +2470,10 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         }
 
         /// <summary>
-        /// Keeps the wider-or-equal fit dimension and derives the other from the image ratio, so
-        /// the result can exceed the fit box. E.g. fit 2428875 x 2057400 with a 320 x 240 image
-        /// gives 2428875 x 1821656. A zero image height gives an infinite ratio.
+        /// Keeps the fit width when the image is relatively wider than the fit box, else the fit
+        /// height, and derives the other from the image ratio, so the result stays inside the box.
+        /// E.g. fit 2428875 x 2057400 with a 320 x 240 image gives 2428875 x 1821656. A zero
+        /// image height gives an infinite ratio.
         /// </summary>
         private Size FitImageToSizeWhilePreservingAspectRatio(Size fitSize, Size imageSize)
         {
@@ -2480,7 +2481,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             double fitHeight = System.Convert.ToDouble(fitSize.Height);
             double ratio = (double)imageSize.Width / (double)imageSize.Height;
 
-            if(fitWidth >= fitHeight)
+            if(ratio >= fitWidth / fitHeight)
                  fitHeight = fitWidth / ratio;
              else
                  fitWidth = ratio * fitHeight;
@@ -3236,7 +3237,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
                         foreach (string splitValue in splitValues)
                         {
-                            wTextInput.InnerText = splitValue.Replace("\r\n", string.Empty);
+                            wTextInput.InnerText = splitValue.Replace("\r", string.Empty);
                             xmlCell.AppendChild(paragraph.Clone());
                         }
                         xmlRow.AppendChild(xmlCell);
