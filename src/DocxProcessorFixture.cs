@@ -74,11 +74,17 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 			docxProcessor.RenderingEngine = new RenderingEngine();
 			docxProcessor.ImageCache = new ImageCache();
 			docxProcessor.OutputFileName = validOutputFile;
-			docxProcessor.ProcessDocument();
-			// The test treats an empty ErrorMessage as success, because ProcessDocument reports
-			// failures through this property rather than by throwing.
-			Assert.IsEmpty(docxProcessor.ErrorMessage);
-			docxProcessor.Dispose();
+			try
+			{
+				docxProcessor.ProcessDocument();
+				// The test treats an empty ErrorMessage as success, because ProcessDocument reports
+				// failures through this property rather than by throwing.
+				Assert.IsEmpty(docxProcessor.ErrorMessage);
+			}
+			finally
+			{
+				docxProcessor.Dispose();
+			}
 		}
 
 		/// <summary>

@@ -60,8 +60,12 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 			}
 			finally
 			{
-				wordProcess.Kill();
-				wordProcess.WaitForExit();
+				// Start gives no process when a running instance takes the file over.
+				if (wordProcess != null)
+				{
+					wordProcess.Kill();
+					wordProcess.WaitForExit();
+				}
 			}
 		}
 		
