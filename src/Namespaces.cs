@@ -14,7 +14,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 		public const string Relationships = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 		public const string Office = "urn:schemas-microsoft-com:office:office";
 		public const string OfficeWord = "urn:schemas-microsoft-com:office:word";
-		public const string Vrml = "urn:schemas-microsoft-com:vml";
+		public const string Vml = "urn:schemas-microsoft-com:vml";
 		public const string CoreProperties = "http://schemas.openxmlformats.org/package/2006/metadata/core-properties";
 		public const string DocumentCore = "http://purl.org/dc/elements/1.1/";
 		
@@ -39,7 +39,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 			Namespaces.namespaceManager.AddNamespace("e", Namespaces.Relationships);
 			Namespaces.namespaceManager.AddNamespace("o", Namespaces.Office);
 			Namespaces.namespaceManager.AddNamespace("w10", Namespaces.OfficeWord);
-			Namespaces.namespaceManager.AddNamespace("v", Namespaces.Vrml);
+			Namespaces.namespaceManager.AddNamespace("v", Namespaces.Vml);
 			Namespaces.namespaceManager.AddNamespace("dc", Namespaces.DocumentCore);
 			Namespaces.namespaceManager.AddNamespace("cp", Namespaces.CoreProperties);
 		}

@@ -15,7 +15,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         public const string Relationships = "e";
         public const string Office = "o";
         public const string OfficeWord = "w10";
-        public const string Vrml = "v";
+        public const string Vml = "v";
                 
         public const string DocumentCore = "dc";
         public const string CoreProperties = "cp";
