@@ -191,8 +191,8 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 						// Text runs of the form "!~<id>~!" are removed only after the page numbers
 						// are in. The list is read whole first: it is read lazily, and a removed
 						// node would end it.
-						XmlNodeList hyperTags5 = node.SelectNodes(".//w:t", Namespaces.NamespaceManager);
-						foreach (XmlNode tag in hyperTags5.Cast<XmlNode>().ToList())
+						XmlNodeList textTags = node.SelectNodes(".//w:t", Namespaces.NamespaceManager);
+						foreach (XmlNode tag in textTags.Cast<XmlNode>().ToList())
 						{
 							if (!string.IsNullOrEmpty(tag.InnerText) && tag.InnerText.StartsWith("!~") && tag.InnerText.EndsWith("~!"))
 							{
@@ -303,12 +303,12 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 		/// Translates the custom xml tags of one package part to the given language.
 		/// </summary>
 		/// <param name="package"></param>
-		/// <param name="uri"></param>
+		/// <param name="part"></param>
 		/// <param name="language"></param>
 		/// <param name="translator"></param>
-		private void TranslatePackagePart(PackageHelper package, PackageHelper.Contextex uri, string language, LanguageLookup translator)
+		private void TranslatePackagePart(PackageHelper package, PackageHelper.Contextex part, string language, LanguageLookup translator)
 		{
-			XmlDocument xmlDoc = package.GetDocPart(uri);
+			XmlDocument xmlDoc = package.GetDocPart(part);
 			// The part is optional in a template, so it is skipped without error.
 			if (xmlDoc == null)
 				return;
@@ -332,7 +332,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
 			// Reset package for modified part
 			new DocxProcessor();
-			package.SetPart(uri, xmlDoc);
+			package.SetPart(part, xmlDoc);
 		}
 
 		/// <summary>
@@ -343,9 +343,9 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 		private void SetSmartViewStylesToUseFont(PackageHelper package, string font)
 		{
 			//w:style[@w:styleId="English"]/w:rPr/w:rFonts
-			string f = ".//w:style[@w:styleId=\"{0}\"]/w:rPr/w:rFonts";
-			string p = ".//w:style[@w:styleId=\"{0}\"]/w:rPr";
-			string s = ".//w:style[@w:styleId=\"{0}\"]";
+			string fontsXPath = ".//w:style[@w:styleId=\"{0}\"]/w:rPr/w:rFonts";
+			string runPropertiesXPath = ".//w:style[@w:styleId=\"{0}\"]/w:rPr";
+			string styleXPath = ".//w:style[@w:styleId=\"{0}\"]";
 			List<string> names = new List<string>();
 			names.Add("SmartView");
 			names.Add("SmartView1");
@@ -367,26 +367,26 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 			// with ascii, eastAsia and hAnsi all set to the font.
 			foreach (string styleId in names)
 			{
-				XmlNode styleTag = xmlDoc.SelectSingleNode(string.Format(f, styleId), Namespaces.NamespaceManager);
-				if (styleTag == null)
+				XmlNode fontsTag = xmlDoc.SelectSingleNode(string.Format(fontsXPath, styleId), Namespaces.NamespaceManager);
+				if (fontsTag == null)
 				{
-					styleTag = xmlDoc.CreateElement("w:rFonts", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-					XmlNode pTag = xmlDoc.SelectSingleNode(string.Format(p, styleId), Namespaces.NamespaceManager);
-					if (pTag == null)
+					fontsTag = xmlDoc.CreateElement("w:rFonts", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
+					XmlNode runPropertiesTag = xmlDoc.SelectSingleNode(string.Format(runPropertiesXPath, styleId), Namespaces.NamespaceManager);
+					if (runPropertiesTag == null)
 					{
-						pTag = xmlDoc.CreateElement("w:rPr", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-						XmlNode sTag = xmlDoc.SelectSingleNode(string.Format(s, styleId), Namespaces.NamespaceManager);
-						// If the template has no style with this id, sTag is null here and
+						runPropertiesTag = xmlDoc.CreateElement("w:rPr", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
+						XmlNode styleTag = xmlDoc.SelectSingleNode(string.Format(styleXPath, styleId), Namespaces.NamespaceManager);
+						// If the template has no style with this id, styleTag is null here and
 						// AppendChild throws.
-						sTag.AppendChild(pTag);
+						styleTag.AppendChild(runPropertiesTag);
 					}
-					pTag.AppendChild(styleTag);
+					runPropertiesTag.AppendChild(fontsTag);
 
 				}
 
 				foreach (string att in atts)
 				{
-					XmlAttribute attTag = styleTag.Attributes.GetNamedItem(att) as XmlAttribute;
+					XmlAttribute attTag = fontsTag.Attributes.GetNamedItem(att) as XmlAttribute;
 					if (attTag != null)
 					{
 						attTag.Value = font;
@@ -395,7 +395,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 					{
 						attTag = xmlDoc.CreateAttribute(att, "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
 						attTag.Value = font;
-						styleTag.Attributes.Append(attTag);
+						fontsTag.Attributes.Append(attTag);
 					}
 				}
 			}
@@ -457,21 +457,21 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 				(cur as XmlElement).SetAttribute("uri", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", uri);
 
 				string strName = (cur as XmlElement).GetAttribute("name", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-				string translatedStr1 = translator.GetTranslation(strName, language, true);
+				string translatedName = translator.GetTranslation(strName, language, true);
 
-				if (string.IsNullOrEmpty(translatedStr1))
-					throw new ArgumentException(string.Format("XmlPr Translation Error >{0}< translated to language >{1}< is >{2}<", strName, language, translatedStr1));
+				if (string.IsNullOrEmpty(translatedName))
+					throw new ArgumentException(string.Format("XmlPr Translation Error >{0}< translated to language >{1}< is >{2}<", strName, language, translatedName));
 
-				(cur as XmlElement).SetAttribute("name", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", translatedStr1);
+				(cur as XmlElement).SetAttribute("name", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", translatedName);
 
 				string strVal = (cur as XmlElement).GetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
 				// The value is looked up with the final flag false, unlike the name above; it is
 				// still required to be non-empty.
-				string translatedStr2 = translator.GetTranslation(strVal, language, false);
-				if (string.IsNullOrEmpty(translatedStr2))
-					throw new ArgumentException(string.Format("XmlPr Translation Error >{0}< translated to language >{1}< is >{2}<", strVal, language, translatedStr2));
+				string translatedValue = translator.GetTranslation(strVal, language, false);
+				if (string.IsNullOrEmpty(translatedValue))
+					throw new ArgumentException(string.Format("XmlPr Translation Error >{0}< translated to language >{1}< is >{2}<", strVal, language, translatedValue));
 
-				(cur as XmlElement).SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", translatedStr2);
+				(cur as XmlElement).SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", translatedValue);
 			}
 		}
 
