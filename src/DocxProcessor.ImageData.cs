@@ -48,8 +48,8 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
                 List<string> entriesToRemoveFromAnnotationTable = new List<string>();
                 List<string> entriesToRemoveFromImageDataTable = new List<string>();
-                this.ProcessMultiPurpouseTags(docx, clone, image, "ANNOTATION", language, languageLookup, entriesToRemoveFromAnnotationTable, entriesToRemoveFromImageDataTable);
-                this.ProcessMultiPurpouseTags(docx, clone, image, "IMAGE_DATA", language, languageLookup, entriesToRemoveFromAnnotationTable, entriesToRemoveFromImageDataTable);
+                this.ProcessMultiPurposeTags(docx, clone, image, "ANNOTATION", language, languageLookup, entriesToRemoveFromAnnotationTable, entriesToRemoveFromImageDataTable);
+                this.ProcessMultiPurposeTags(docx, clone, image, "IMAGE_DATA", language, languageLookup, entriesToRemoveFromAnnotationTable, entriesToRemoveFromImageDataTable);
 
                 foreach (string find in new string[] { "MAIN_IMAGE", "VISIBLE", "IMAGE_GRAPH", "REFERENCE_INFRARED", "REFERENCE_VISIBLE" })
                     this.ProcessImageDataImages(docx, clone, image, find, language, languageLookup, package, docUri, referenceTTL);

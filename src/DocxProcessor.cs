@@ -44,7 +44,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         private int bottomMargin = 1440;
         private int leftMargin = 1440;
         private int pageWidth = 12240;
-        private int pageHigth = 15840;
+        private int pageHeight = 15840;
         #endregion
 
         #region External Objects
@@ -534,10 +534,10 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         {
             this.tocEntries = new List<TOC>();
             LanguageLookup languageLookup = new LanguageLookup();
-            bool? IsValid = this.ValidateThreadStartParameters(languageLookup, this.parentLanguage);
+            bool? isValid = this.ValidateThreadStartParameters(languageLookup, this.parentLanguage);
             // Only an explicit false stops here; a null result from cancellation falls through to
             // the CancellationPending check below.
-            if (IsValid == false)
+            if (isValid == false)
                 return;
 
             if (this.CancellationPending)
@@ -611,7 +611,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             XmlDocument docx = package.GetDocPart(partToProcess);
             // A part missing from the template is skipped silently.
             if (docx == null) return;
-            bool? IsValid = this.ValidateDocx(docx);
+            bool? isValid = this.ValidateDocx(docx);
 
             if (this.CancellationPending)
                 return;
@@ -661,11 +661,11 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             {
                 // The first PAGE_BREAK tag is always removed without a break, so a break only
                 // separates consecutive detail sections, never precedes the first one.
-                bool firtNode = true;
+                bool firstNode = true;
                 foreach (XmlNode node in rootNode.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager))
                 {
 
-                    if (!firtNode && ReportSettings.GetBool("DetailPageBreak"))
+                    if (!firstNode && ReportSettings.GetBool("DetailPageBreak"))
                     {
                         // add page break, inside a run since a paragraph cannot hold a break directly
                         XmlElement xmlElement = docx.CreateElement("w", "r", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
@@ -675,7 +675,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     }
                     else
                     {
-                        firtNode = false;
+                        firstNode = false;
                         this.Replace(docx, node, xmlTagLookup, string.Empty, language, languageLookup);
                     }
                 }
@@ -760,9 +760,9 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         /// </summary>
         private void ProcessHeaderAndFooter(XmlDocument docx, XmlNode rootNode, string language, LanguageLookup languageLookup, PackageHelper package, PackageHelper.Contextex partToProcess)
         {
-            bool include_titlPg = this.reportSettings.GetBool("IncTitlePage");
-            bool IsHeader = partToProcess == PackageHelper.Contextex.DefaultHeader || partToProcess == PackageHelper.Contextex.EvenPageHeader || partToProcess == PackageHelper.Contextex.FirstPageHeader;
-            bool include_Footer = partToProcess == PackageHelper.Contextex.DefaultFooter || partToProcess == PackageHelper.Contextex.EvenPageFooter || partToProcess == PackageHelper.Contextex.FirstPageFooter;
+            bool includeTitlePage = this.reportSettings.GetBool("IncTitlePage");
+            bool isHeader = partToProcess == PackageHelper.Contextex.DefaultHeader || partToProcess == PackageHelper.Contextex.EvenPageHeader || partToProcess == PackageHelper.Contextex.FirstPageHeader;
+            bool isFooter = partToProcess == PackageHelper.Contextex.DefaultFooter || partToProcess == PackageHelper.Contextex.EvenPageFooter || partToProcess == PackageHelper.Contextex.FirstPageFooter;
             // Full text width in dxa, e.g. 12240 - 1440 - 1440 = 9360 for the defaults.
             string tableSizeInCellSize = System.Convert.ToString(pageWidth - rightMargin - leftMargin);
 
@@ -771,11 +771,11 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             string hexPrimaryColor = "auto";
             if (reportSettings.GetBool("ChangePrimaryColor"))
             {
-                Color PrimaryColor = (Color)this.reportSettings.Get("PrimaryColor");
+                Color primaryColor = (Color)this.reportSettings.Get("PrimaryColor");
                 // ToArgb().ToString("X") gives alpha first, e.g. opaque red is FFFF0000; dropping
                 // two characters leaves the RRGGBB form Word expects. A colour whose hex form is
                 // six characters or less, such as one with zero alpha, is used unchanged.
-                hexPrimaryColor = PrimaryColor.ToArgb().ToString("X");
+                hexPrimaryColor = primaryColor.ToArgb().ToString("X");
                 if (hexPrimaryColor.Length > 6)
                     hexPrimaryColor = hexPrimaryColor.Substring(2);
             }
@@ -818,7 +818,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             }
 
             // When the Title Page is disabled, the first page header and footer refer to the default ones
-            if (!include_titlPg)
+            if (!includeTitlePage)
             {
                 if (partToProcess == PackageHelper.Contextex.Document)
                 {
@@ -846,7 +846,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
             // Only header and footer parts get the coloured table; the main document and any other
             // part skip it.
-            if (include_Footer || IsHeader)
+            if (isFooter || isHeader)
             {
                 XmlElement headFootTable = docx.CreateElement("w", "tbl", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
 
@@ -858,24 +858,24 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 // exists.
                 if (elementInHeadFootPages.Count > 0)
                 {
-                    if (IsHeader)
+                    if (isHeader)
                     {
                         elementInHeadFootPages[elementInHeadFootPages.Count - 1].ParentNode.InsertAfter(headFootTable, elementInHeadFootPages[elementInHeadFootPages.Count - 1]);
                     }
-                    else if (include_Footer)
+                    else if (isFooter)
                     {
                         elementInHeadFootPages[0].ParentNode.InsertBefore(headFootTable, elementInHeadFootPages[0]);
                     }
                 }
                 else
                 {
-                    if (IsHeader)
+                    if (isHeader)
                     {
                         XmlNode headerNode = rootNode.SelectSingleNode(".//w:hdr", Namespaces.NamespaceManager);
                         if (headerNode != null)
                             headerNode.AppendChild((XmlNode)headFootTable);
                     }
-                    else if (include_Footer)
+                    else if (isFooter)
                     {
                         XmlNode footerNode = rootNode.SelectSingleNode(".//w:ftr", Namespaces.NamespaceManager);
                         if (footerNode != null)
@@ -887,7 +887,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 if (headFootTable.ParentNode != null)
                 {
                     // We will add the element in our list in the right order.
-                    if (IsHeader)
+                    if (isHeader)
                     {
                         borderColorList.Add(hexPrimaryColor);
                         borderColorList.Add(hexSecondaryColor);
@@ -1019,22 +1019,22 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 return;
 
             // Change the table cell color settings
-            string HexPrimaryColor = "auto";
+            string hexPrimaryColor = "auto";
             if (reportSettings.GetBool("ChangePrimaryColor"))
             {
-                Color PrimaryColor = (Color)this.reportSettings.Get("PrimaryColor");
-                HexPrimaryColor = PrimaryColor.ToArgb().ToString("X");
-                if (HexPrimaryColor.Length > 6)
-                    HexPrimaryColor = HexPrimaryColor.Substring(2);
+                Color primaryColor = (Color)this.reportSettings.Get("PrimaryColor");
+                hexPrimaryColor = primaryColor.ToArgb().ToString("X");
+                if (hexPrimaryColor.Length > 6)
+                    hexPrimaryColor = hexPrimaryColor.Substring(2);
             }
 
-            string HexSecondaryColor = "auto";
+            string hexSecondaryColor = "auto";
             if (reportSettings.GetBool("ChangeSecondaryColor"))
             {
-                Color SecondaryColor = (Color)this.reportSettings.Get("SecondaryColor");
-                HexSecondaryColor = SecondaryColor.ToArgb().ToString("X");
-                if (HexSecondaryColor.Length > 6)
-                    HexSecondaryColor = HexSecondaryColor.Substring(2);
+                Color secondaryColor = (Color)this.reportSettings.Get("SecondaryColor");
+                hexSecondaryColor = secondaryColor.ToArgb().ToString("X");
+                if (hexSecondaryColor.Length > 6)
+                    hexSecondaryColor = hexSecondaryColor.Substring(2);
             }
 
             //Settings for Removing TitlePage
@@ -1082,13 +1082,13 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (topBorder != null)
                         {
                             (topBorder as XmlElement).RemoveAttributeNode("themeColor", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            (topBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", HexPrimaryColor);
+                            (topBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", hexPrimaryColor);
                         }
                         XmlNode bottomBorder = parentNode.SelectSingleNode(".//w:bottom", Namespaces.NamespaceManager);
                         if (bottomBorder != null)
                         {
                             (bottomBorder as XmlElement).RemoveAttributeNode("themeColor", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            (bottomBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", HexSecondaryColor);
+                            (bottomBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", hexSecondaryColor);
                         }
                     }
                     if (!string.IsNullOrEmpty(reportSubTitle))
@@ -1142,7 +1142,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (leftBorder != null)
                         {
                             (leftBorder as XmlElement).RemoveAttributeNode("themeColor", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            (leftBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", HexPrimaryColor);
+                            (leftBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", hexPrimaryColor);
                         }
                     }
                     if (!string.IsNullOrEmpty(clientName))
@@ -1175,7 +1175,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (leftBorder != null)
                         {
                             (leftBorder as XmlElement).RemoveAttributeNode("themeColor", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            (leftBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", HexPrimaryColor);
+                            (leftBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", hexPrimaryColor);
                         }
                     }
 
@@ -1199,7 +1199,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (leftBorder != null)
                         {
                             (leftBorder as XmlElement).RemoveAttributeNode("themeColor", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            (leftBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", HexPrimaryColor);
+                            (leftBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", hexPrimaryColor);
                         }
                     }
 
@@ -1225,7 +1225,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (topBorder != null)
                         {
                             (topBorder as XmlElement).RemoveAttributeNode("themeColor", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            (topBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", HexSecondaryColor);
+                            (topBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", hexSecondaryColor);
                         }
                     }
                 }
@@ -1245,7 +1245,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (bottomBorder != null)
                         {
                             (bottomBorder as XmlElement).RemoveAttributeNode("themeColor", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            (bottomBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", HexPrimaryColor);
+                            (bottomBorder as XmlElement).SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", hexPrimaryColor);
                         }
                     }
                     if (!string.IsNullOrEmpty(reportTitle))
@@ -1386,9 +1386,9 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 return;
 
             string xmlTagTranslated = languageLookup.GetTranslation(find, language);
-            XmlNodeList companyLogoRepeatingNodes = topNode.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager);
+            XmlNodeList imageRepeatingNodes = topNode.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager);
 
-            foreach (XmlNode companyLogoRepeatingNode in companyLogoRepeatingNodes)
+            foreach (XmlNode imageRepeatingNode in imageRepeatingNodes)
             {
                 if (this.CancellationPending)
                     return;
@@ -1421,7 +1421,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
                         request = this.RequestStart("VISIBLE", language, image);
 
-                        string imageDisplaySetting = GetCustomAttrib(companyLogoRepeatingNode, "IMAGE_DISPLAY_SETTING", language, languageLookup);
+                        string imageDisplaySetting = GetCustomAttrib(imageRepeatingNode, "IMAGE_DISPLAY_SETTING", language, languageLookup);
                         // A display setting set on the template node wins; the report setting
                         // default below is only used when the node has none.
                         if (!string.IsNullOrEmpty(imageDisplaySetting))
@@ -1443,7 +1443,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             request = this.RequestStart(find, language, image);
 
                             ChartTypes? profileType;
-                            profileType = this.GetChartType(companyLogoRepeatingNode, language, languageLookup);
+                            profileType = this.GetChartType(imageRepeatingNode, language, languageLookup);
                             if (profileType != null)
                                 request.Add("PROFILE_TYPE", (ChartTypes)profileType);
                             else if (this.reportSettings.Get("ChartType") != null)
@@ -1460,7 +1460,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 {
                     // Settings and node display attributes are added only for engine requests.
                     request.Add("REQUEST_SETTINGS", this.reportSettings);
-                    this.SetImageDisplaySettings(language, languageLookup, companyLogoRepeatingNode, request);
+                    this.SetImageDisplaySettings(language, languageLookup, imageRepeatingNode, request);
                     bitmap = this.RequestSendBitmap(request);
                 }
                 else
@@ -1474,7 +1474,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 if (this.CancellationPending)
                     return;
 
-                this.Replace(docx, companyLogoRepeatingNode, find, bitmap, language, languageLookup, package, docUri);
+                this.Replace(docx, imageRepeatingNode, find, bitmap, language, languageLookup, package, docUri);
             }
         }
 
@@ -1484,9 +1484,9 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         /// </summary>
         private int ProcessImageDataTables(XmlDocument docx, XmlNode topNode, object image, string find, bool showHeader, string language, LanguageLookup languageLookup, List<string> entriesToRemove)
         {
-            int rightCount = 0;
+            int rowCount = 0;
             if (this.CancellationPending)
-                return rightCount;
+                return rowCount;
 
             // Convert the tag to the correctly translated string
             string xmlTagTranslated = languageLookup.GetTranslation(find, language);
@@ -1500,7 +1500,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 foreach (XmlNode repeatingNode in tableRepeatingNodes)
                 {
                     if (this.CancellationPending)
-                        return rightCount;
+                        return rowCount;
 
                     Dictionary<string, object> request = this.RequestStart("IMAGE_INFO_TABLE", language, image);
                     request.Add("UNITS", this.GetTempUnitFromNodeOrDefaultProperty(repeatingNode, language, languageLookup));
@@ -1530,7 +1530,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                                     List<DataTable> refImageTables = this.RequestSendTable(request);
 
                                     if (this.CancellationPending)
-                                        return rightCount;
+                                        return rowCount;
 
                                     if (refImageTables != null)
                                     {
@@ -1579,7 +1579,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             if(main.Rows.Count <= 1)
                                 mainImageTables.RemoveAt(0);
 
-                            rightCount = this.Replace(docx, repeatingNode, find, mainImageTables, showHeader, false, true, replaceTableTitle, false, language, languageLookup, null);
+                            rowCount = this.Replace(docx, repeatingNode, find, mainImageTables, showHeader, false, true, replaceTableTitle, false, language, languageLookup, null);
                         }
                     }
                 }
@@ -1590,7 +1590,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 foreach (XmlNode repeatingNode in tableRepeatingNodes)
                 {
                     if (this.CancellationPending)
-                        return rightCount;
+                        return rowCount;
 
                     List<DataTable> tables;
                     Dictionary<string, object> request = this.RequestStart(find, language, image);
@@ -1618,11 +1618,11 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             i++;
                         }
                     }
-                    rightCount = this.Replace(docx, repeatingNode, find, tables, showHeader, false, true, replaceTableTitle, false, language, languageLookup, entriesToRemove);            
+                    rowCount = this.Replace(docx, repeatingNode, find, tables, showHeader, false, true, replaceTableTitle, false, language, languageLookup, entriesToRemove);            
                 }
             }
 
-            return rightCount;
+            return rowCount;
         }
 
         /// <summary>
@@ -1698,9 +1698,9 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 DataRow parentRow = parentDataTable.NewRow();
                 foreach (object image in images)
                 {
-                    IsiImage isImage = image as IsiImage;
+                    IsiImage isiImage = image as IsiImage;
                     // Send the request
-                    request = this.RequestStart("MAIN_IMAGE", language, isImage);
+                    request = this.RequestStart("MAIN_IMAGE", language, isiImage);
                     this.SetImageDisplaySettings(language, languageLookup, tableRepeatingNode, request);
                     Bitmap bitmap = this.RequestSendBitmap(request);
 
@@ -1770,7 +1770,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         string imageName = string.Empty;
                         foreach (XmlNode node in tableCell.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager))
                         {
-                            request = this.RequestStart(xmlTagLookup, language, isImage);
+                            request = this.RequestStart(xmlTagLookup, language, isiImage);
                             imageName = this.RequestSendString(request);
                             this.Replace(docx, node, xmlTagLookup, imageName, language, languageLookup);
                         }
@@ -1789,7 +1789,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         tableCell.AppendChild(imagePara);
                         foreach (XmlNode node in tableCell.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager))
                         {
-                            request = this.RequestStart(xmlTagLookup, language, isImage);
+                            request = this.RequestStart(xmlTagLookup, language, isiImage);
                             this.Replace(docx, node, xmlTagLookup, this.RequestSendString(request), language, languageLookup);
                         }
 
@@ -1802,7 +1802,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         tableCell.AppendChild(imagePara);
                         foreach (XmlNode node in tableCell.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager))
                         {
-                            request = this.RequestStart(xmlTagLookup, language, isImage);
+                            request = this.RequestStart(xmlTagLookup, language, isiImage);
                             this.Replace(docx, node, xmlTagLookup, this.RequestSendString(request), language, languageLookup);
                         }
 
@@ -1931,11 +1931,11 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (paragraphElements.Count == 0)
                         {
                             // Insert the toc heading and field begin element only to the first element
-                            XmlNode previousrun = newTocEntry.FirstChild;
+                            XmlNode previousRun = newTocEntry.FirstChild;
                             foreach (XmlNode element in paragraphField)
                             {
-                                newTocEntry.InsertAfter(element, previousrun);
-                                previousrun = element;
+                                newTocEntry.InsertAfter(element, previousRun);
+                                previousRun = element;
                             }
                         }
 
@@ -1991,7 +1991,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         /// carries REMOVE_FROM_TABLE so the data tables can later drop those rows. Any other find
         /// value stops processing at the first node.
         /// </summary>
-        private void ProcessMultiPurpouseTags(XmlDocument docx, XmlNode topNode, object image, string find, string language, LanguageLookup languageLookup, List<string> entriesToRemoveFromAnnotaionTable, List<string> entriesToRemoveFromImageDataTable)
+        private void ProcessMultiPurposeTags(XmlDocument docx, XmlNode topNode, object image, string find, string language, LanguageLookup languageLookup, List<string> entriesToRemoveFromAnnotationTable, List<string> entriesToRemoveFromImageDataTable)
         {
             if (this.CancellationPending)
                 return;
@@ -2028,15 +2028,15 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             request.Add("CUSTOM", custom);
                             if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == languageLookup.GetTranslation("YES", language).ToLower())
                             {
-                                if (!entriesToRemoveFromAnnotaionTable.Contains(custom))
-                                    entriesToRemoveFromAnnotaionTable.Add(custom);
+                                if (!entriesToRemoveFromAnnotationTable.Contains(custom))
+                                    entriesToRemoveFromAnnotationTable.Add(custom);
                             }
                         }
                         else if (!string.IsNullOrEmpty(category))
                         {
                             request.Add("CATEGORY", category);
-                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == languageLookup.GetTranslation("YES", language).ToLower() && !entriesToRemoveFromAnnotaionTable.Contains(category))
-                                entriesToRemoveFromAnnotaionTable.Add(category);
+                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == languageLookup.GetTranslation("YES", language).ToLower() && !entriesToRemoveFromAnnotationTable.Contains(category))
+                                entriesToRemoveFromAnnotationTable.Add(category);
                         }
 
                         xml = this.RequestSendString(request);
@@ -2107,8 +2107,8 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             // These three branches compare REMOVE_FROM_TABLE with the literal
                             // "yes", unlike the translated YES used elsewhere, and add the title
                             // to the annotation list, then clear the title.
-                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == "yes" && !entriesToRemoveFromAnnotaionTable.Contains(imageDataTitle))
-                                entriesToRemoveFromAnnotaionTable.Add(imageDataTitle);
+                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == "yes" && !entriesToRemoveFromAnnotationTable.Contains(imageDataTitle))
+                                entriesToRemoveFromAnnotationTable.Add(imageDataTitle);
                             imageDataTitle = string.Empty;
                         }
                         else if (imageDataValue == languageLookup.GetTranslation("ATTENUATING_MEDIA", language, true))
@@ -2116,8 +2116,8 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             xml = this.RequestSendString(this.RequestStart("ATTENUATING_MEDIA", language, image));
                             imageDataTitle = languageLookup.GetTranslation("ATTENUATING_MEDIA", language);
                             removeFromTable = this.GetCustomAttrib(otherRepeatingNode, "REMOVE_FROM_TABLE", language, languageLookup);
-                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == "yes" && !entriesToRemoveFromAnnotaionTable.Contains(imageDataTitle))
-                                entriesToRemoveFromAnnotaionTable.Add(imageDataTitle);
+                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == "yes" && !entriesToRemoveFromAnnotationTable.Contains(imageDataTitle))
+                                entriesToRemoveFromAnnotationTable.Add(imageDataTitle);
                             imageDataTitle = string.Empty;
                         }
                         else if (imageDataValue == languageLookup.GetTranslation("DISTANCE_TO_TARGET", language, true))
@@ -2125,8 +2125,8 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             xml = this.RequestSendString(this.RequestStart("DISTANCE_TO_TARGET", language, image));
                             imageDataTitle = languageLookup.GetTranslation("DISTANCE_TO_TARGET", language);
                             removeFromTable = this.GetCustomAttrib(otherRepeatingNode, "REMOVE_FROM_TABLE", language, languageLookup);
-                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == "yes" && !entriesToRemoveFromAnnotaionTable.Contains(imageDataTitle))
-                                entriesToRemoveFromAnnotaionTable.Add(imageDataTitle);
+                            if (!string.IsNullOrEmpty(removeFromTable) && removeFromTable.ToLower() == "yes" && !entriesToRemoveFromAnnotationTable.Contains(imageDataTitle))
+                                entriesToRemoveFromAnnotationTable.Add(imageDataTitle);
                             imageDataTitle = string.Empty;
                         }
                         // Runs for every IMAGE_DATA branch; the compare is case sensitive and
@@ -2501,13 +2501,13 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             // only while count is positive.
             int count = replacementTables.Count - 1;
             int tableCount = 0;
-            int rightCount = 0;
-            string imageInfoLenght = SIZE_OF_TABLE_CELL;
+            int rowCount = 0;
+            string imageInfoLength = SIZE_OF_TABLE_CELL;
 
             foreach (DataTable table in replacementTables)
             {
-                int markerInfo = -1;
-                int contentInfo = -1;
+                int markerIndexColumn = -1;
+                int categoryIndexColumn = -1;
 
                 if (table.Rows.Count <= 0)
                 {
@@ -2615,17 +2615,17 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 {
                     if (table.Columns[j].ColumnName == "MarkerIndex")
                     {
-                        markerInfo = j;
+                        markerIndexColumn = j;
                         continue;
                     }
                     else if (table.Columns[j].ColumnName == "CategoryIndex")
                     {
-                        contentInfo = j;
+                        categoryIndexColumn = j;
                         continue;
                     }
                     columnCount++;
                 }
-                rightCount += table.Rows.Count;
+                rowCount += table.Rows.Count;
                 //Create a new Table
                 XmlElement tableData = docx.CreateElement("w", "tbl", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
 
@@ -2711,32 +2711,32 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     {
                         // With no visible columns the division throws and the fixed default is
                         // used instead.
-                        imageInfoLenght = System.Convert.ToString((pageWidth - rightMargin - leftMargin) / columnCount);
+                        imageInfoLength = System.Convert.ToString((pageWidth - rightMargin - leftMargin) / columnCount);
                     }
                     catch
                     {
-                        imageInfoLenght = SIZE_OF_TABLE_CELL;
+                        imageInfoLength = SIZE_OF_TABLE_CELL;
                     }
                     finally
                     {
-                        if (string.IsNullOrEmpty(imageInfoLenght))
-                            imageInfoLenght = SIZE_OF_TABLE_CELL;
+                        if (string.IsNullOrEmpty(imageInfoLength))
+                            imageInfoLength = SIZE_OF_TABLE_CELL;
                     }
 
                     //Create <w:gridCol> - necessary - one for each column in the table!
                     for (int i = 0; i < columnCount; i++)
                     {
                         gridCol = docx.CreateElement("w", "gridCol", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                        gridCol.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", imageInfoLenght);
+                        gridCol.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", imageInfoLength);
                         tableGrid.AppendChild(gridCol);
                     }
                 }
                 else
                 {
                     gridCol = docx.CreateElement("w", "gridCol", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                    gridCol.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", imageInfoLenght);
+                    gridCol.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", imageInfoLength);
                     XmlElement gridCol2 = docx.CreateElement("w", "gridCol", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                    gridCol2.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", imageInfoLenght);
+                    gridCol2.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", imageInfoLength);
 
                     tableGrid.AppendChild(gridCol);
                     tableGrid.AppendChild(gridCol2);
@@ -2747,39 +2747,39 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 //No header: Only write the child nodes
                 List<object> rowElements = new List<object>();
                 List<bool> rowsToShade = new List<bool>();
-                List<int> columnsToSpawn = new List<int>();
+                List<int> columnsToSpan = new List<int>();
 
-                int fullFrameColumn = -1;
-                int extremesColumn = -1;
+                int annotationColumn = -1;
+                int descriptionColumn = -1;
                 //Set table headers if any
                 if (showHeader)
                 {
                     for (int i = 0; i < table.Columns.Count; i++)
                     {
-                        if (markerInfo == i || contentInfo == i)
+                        if (markerIndexColumn == i || categoryIndexColumn == i)
                             continue;
 
                         // The ANNOTATION header spans two grid columns and the DESCRIPTION header
                         // none, so both fit under one header cell.
                         if (table.Columns[i].ColumnName == "ANNOTATION")
-                            fullFrameColumn = i;
+                            annotationColumn = i;
 
                         if (table.Columns[i].ColumnName == "DESCRIPTION")
-                            extremesColumn = i;
+                            descriptionColumn = i;
 
                         rowElements.Add(table.Columns[i].Caption);
 
-                        if (i == fullFrameColumn)
-                            columnsToSpawn.Add(2);
-                        else if (i == extremesColumn)
-                            columnsToSpawn.Add(0);
+                        if (i == annotationColumn)
+                            columnsToSpan.Add(2);
+                        else if (i == descriptionColumn)
+                            columnsToSpan.Add(0);
                         else
-                            columnsToSpawn.Add(1);
+                            columnsToSpan.Add(1);
                     }
 
                     if (rowElements.Count > 0)
                     {
-                        XmlElement row = this.CreateTableRow(docx, node, rowElements.ToArray(), showHeader, !showHeader, insertAsXMLNode, false/*removeRow*/, distributeColumnsEvenly, null, columnsToSpawn.ToArray(), imageInfoLenght);
+                        XmlElement row = this.CreateTableRow(docx, node, rowElements.ToArray(), showHeader, !showHeader, insertAsXMLNode, false/*removeRow*/, distributeColumnsEvenly, null, columnsToSpan.ToArray(), imageInfoLength);
                         if (row != null)
                             tableData.AppendChild(row);
                     }
@@ -2788,7 +2788,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 int shadingIndexMarker = -1;
                 int shadingIndexCategory = -1;
 
-                foreach (DataRow table_row in table.Rows)
+                foreach (DataRow tableRow in table.Rows)
                 {
                     rowElements = new List<object>();
                     rowsToShade = new List<bool>();
@@ -2798,45 +2798,45 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     // A row whose marker index equals the previous one is a continuation: its
                     // ordinary cells are vertically merged with the row above. A new marker resets
                     // the category tracking.
-                    if (markerInfo != -1)
+                    if (markerIndexColumn != -1)
                     {
                         if (shadingIndexMarker == -1)
                         {
-                            shadingIndexMarker = System.Convert.ToInt32(table_row[markerInfo]);
+                            shadingIndexMarker = System.Convert.ToInt32(tableRow[markerIndexColumn]);
                         }
                         else
                         {
                             // Converted with ToUInt32 here, so a negative index value throws
                             // OverflowException.
-                            if (shadingIndexMarker == System.Convert.ToUInt32(table_row[markerInfo]))
+                            if (shadingIndexMarker == System.Convert.ToUInt32(tableRow[markerIndexColumn]))
                             {
                                 shadingMarker = true;
                             }
                             else
                             {
                                 shadingMarker = false;
-                                shadingIndexMarker = System.Convert.ToInt32(table_row[markerInfo]);
+                                shadingIndexMarker = System.Convert.ToInt32(tableRow[markerIndexColumn]);
                                 shadingIndexCategory = -1;
                             }
                         }
                     }
 
-                    if (contentInfo != -1)
+                    if (categoryIndexColumn != -1)
                     {
-                        if (table_row.IsNull(contentInfo) == false)
+                        if (tableRow.IsNull(categoryIndexColumn) == false)
                         {
                             if (shadingIndexCategory == -1)
                             {
-                                shadingIndexCategory = System.Convert.ToInt32(table_row[contentInfo]);
+                                shadingIndexCategory = System.Convert.ToInt32(tableRow[categoryIndexColumn]);
                             }
-                            else if (shadingIndexCategory == System.Convert.ToUInt32(table_row[contentInfo]))
+                            else if (shadingIndexCategory == System.Convert.ToUInt32(tableRow[categoryIndexColumn]))
                             {
                                 shadingCategory = true;
                             }
                             else
                             {
                                 shadingCategory = false;
-                                shadingIndexCategory = System.Convert.ToInt32(table_row[contentInfo]);
+                                shadingIndexCategory = System.Convert.ToInt32(tableRow[categoryIndexColumn]);
                             }
                         }
                         else
@@ -2845,19 +2845,19 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         }
                     }
 
-                    for (int i = 0; i < table_row.ItemArray.Length; i++)
+                    for (int i = 0; i < tableRow.ItemArray.Length; i++)
                     {
-                        if (markerInfo == i || contentInfo == i)
+                        if (markerIndexColumn == i || categoryIndexColumn == i)
                             continue;
 
-                        if (i != extremesColumn && i != fullFrameColumn)
+                        if (i != descriptionColumn && i != annotationColumn)
                         {
                             if (shadingMarker)
                                 rowsToShade.Add(true);
                             else
                                 rowsToShade.Add(false);
                         }
-                        else if (i == extremesColumn)
+                        else if (i == descriptionColumn)
                         {
                             if (shadingCategory)
                                 rowsToShade.Add(true);
@@ -2869,12 +2869,12 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                             rowsToShade.Add(false);
                         }
 
-                        rowElements.Add(table_row[i]);
+                        rowElements.Add(tableRow[i]);
                     }
 
                     if (rowElements.Count > 0)
                     {
-                        XmlElement row = this.CreateTableRow(docx, node, rowElements.ToArray(), false, !showHeader, insertAsXMLNode, removeRowIfSecondColumnIsEmpty, distributeColumnsEvenly, rowsToShade.ToArray(), null, imageInfoLenght);
+                        XmlElement row = this.CreateTableRow(docx, node, rowElements.ToArray(), false, !showHeader, insertAsXMLNode, removeRowIfSecondColumnIsEmpty, distributeColumnsEvenly, rowsToShade.ToArray(), null, imageInfoLength);
                         if (row != null)
                             tableData.AppendChild(row);
                     }
@@ -2928,7 +2928,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 RemoveNode(docx, node);
             }
 
-            return rightCount;
+            return rowCount;
         }
 
         /// <summary>
@@ -3053,14 +3053,14 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         /// length equals the row length. Returns null when the row is empty or when a two-cell row
         /// must be dropped for an empty second value.
         /// </summary>
-        private XmlElement CreateTableRow(XmlDocument docx, XmlNode node, object[] row, bool shadeWholeRow, bool shadeFirstCell, bool insertAsXMLNode, bool removeRowIfSecondColumnIsEmpty, bool distributeEvenly, bool[] cellsToMergeVertically, int[] cellsToMergeHorizontaly, string columnWidth)
+        private XmlElement CreateTableRow(XmlDocument docx, XmlNode node, object[] row, bool shadeWholeRow, bool shadeFirstCell, bool insertAsXMLNode, bool removeRowIfSecondColumnIsEmpty, bool distributeEvenly, bool[] cellsToMergeVertically, int[] cellsToMergeHorizontally, string columnWidth)
         {
             bool isVerticalMerge = false;
             if (cellsToMergeVertically != null && cellsToMergeVertically.Length == row.Length)
                 isVerticalMerge = true;
 
             bool isHorizontalMerge = false;
-            if (cellsToMergeHorizontaly != null && cellsToMergeHorizontaly.Length == row.Length)
+            if (cellsToMergeHorizontally != null && cellsToMergeHorizontally.Length == row.Length)
                 isHorizontalMerge = true;
 
             // Only the first cell uses shadeFirstCell; it is cleared after each cell.
@@ -3136,13 +3136,13 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         if (isHorizontalMerge)
                         {
                             // A span of 0 drops the cell entirely; above 1 adds gridSpan.
-                            if (cellsToMergeHorizontaly[i] <= 0)
+                            if (cellsToMergeHorizontally[i] <= 0)
                             {
                                 continue;
                             }
-                            else if (cellsToMergeHorizontaly[i] > 1)
+                            else if (cellsToMergeHorizontally[i] > 1)
                             {
-                                cellGridSpan.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", cellsToMergeHorizontaly[i].ToString());
+                                cellGridSpan.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", cellsToMergeHorizontally[i].ToString());
                                 cellProperties.AppendChild(cellGridSpan);
                             }
                         }
@@ -3182,31 +3182,31 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
                         // Existing keepNext and jc inherited from the template paragraph are
                         // removed before being set again, preventing duplicates.
-                        XmlElement shading = paragraphProperties.SelectSingleNode(".//w:keepNext", Namespaces.NamespaceManager) as XmlElement;
-                        if(shading != null)
-                            paragraphProperties.RemoveChild(shading);
+                        XmlElement paragraphProperty = paragraphProperties.SelectSingleNode(".//w:keepNext", Namespaces.NamespaceManager) as XmlElement;
+                        if(paragraphProperty != null)
+                            paragraphProperties.RemoveChild(paragraphProperty);
 
                         if (reportSettings.GetBool("KeepTablesTogether"))
                         {
-                            shading = docx.CreateElement("w", "keepNext", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
-                            paragraphProperties.AppendChild(shading);
+                            paragraphProperty = docx.CreateElement("w", "keepNext", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
+                            paragraphProperties.AppendChild(paragraphProperty);
                         }
 
-                        shading = paragraphProperties.SelectSingleNode(".//w:jc", Namespaces.NamespaceManager) as XmlElement;
-                        if(shading != null)
-                            paragraphProperties.RemoveChild(shading);
+                        paragraphProperty = paragraphProperties.SelectSingleNode(".//w:jc", Namespaces.NamespaceManager) as XmlElement;
+                        if(paragraphProperty != null)
+                            paragraphProperties.RemoveChild(paragraphProperty);
 
-                        shading = docx.CreateElement("w", "jc", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
+                        paragraphProperty = docx.CreateElement("w", "jc", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                         if (shouldShadeRow)
                         {
-                            shading.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "left");
+                            paragraphProperty.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "left");
                         }
                         else
                         {
-                            shading.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "center");
+                            paragraphProperty.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "center");
                         }
 
-                        paragraphProperties.AppendChild(shading);
+                        paragraphProperties.AppendChild(paragraphProperty);
                         paragraph.AppendChild(paragraphProperties);
 
                         shouldShadeRow = false;
@@ -3377,23 +3377,23 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         /// most likely being the current table).
         /// </summary>
         /// <param name="node"></param>
-        /// <param name="paramaterName"></param>
+        /// <param name="parameterName"></param>
         /// <returns></returns>
-        private XmlNode FindPreviousParameter(XmlNode node, string paramaterName)
+        private XmlNode FindPreviousParameter(XmlNode node, string parameterName)
         {
             XmlNode rvalue = null;
 
-            //Get the <w:?Pr> where ? is the paramater name
-            if (node.PreviousSibling != null && node.PreviousSibling.SelectSingleNode("w:" + paramaterName, Namespaces.NamespaceManager) != null)
+            //Get the <w:?Pr> where ? is the parameter name
+            if (node.PreviousSibling != null && node.PreviousSibling.SelectSingleNode("w:" + parameterName, Namespaces.NamespaceManager) != null)
             {
                 // Get the previous sibling paragraph properties if it exists it takes priority
-                rvalue = node.PreviousSibling.SelectSingleNode("w:" + paramaterName, Namespaces.NamespaceManager);
+                rvalue = node.PreviousSibling.SelectSingleNode("w:" + parameterName, Namespaces.NamespaceManager);
             }
 
             if (rvalue == null)
             {
                 // Check if the first node is the paragraph property to provide
-                rvalue = node.SelectSingleNode(".//w:" + paramaterName, Namespaces.NamespaceManager);
+                rvalue = node.SelectSingleNode(".//w:" + parameterName, Namespaces.NamespaceManager);
             }
 
             return rvalue;
@@ -3519,10 +3519,10 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             string value = string.Empty;
             try
             {
-                XmlNode imageSize = node.SelectSingleNode(".//w:attr[@w:name=\"" + languageLookup.GetTranslation(name, language) + "\"]", Namespaces.NamespaceManager);
-                if (imageSize != null && imageSize.Attributes["w:val"].Value != null)
+                XmlNode attribute = node.SelectSingleNode(".//w:attr[@w:name=\"" + languageLookup.GetTranslation(name, language) + "\"]", Namespaces.NamespaceManager);
+                if (attribute != null && attribute.Attributes["w:val"].Value != null)
                 {
-                    value = imageSize.Attributes["w:val"].Value;
+                    value = attribute.Attributes["w:val"].Value;
                 }
             }
             catch
@@ -3599,35 +3599,35 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         public void RemoveNode(XmlDocument docx, XmlNode node)
         {
             XmlElement paragraph = this.GetAncestor(node, "w:p") as XmlElement;
-            XmlNode table = this.GetAncestor(node, "w:tc") as XmlElement;
-            if (table == null)
+            XmlNode container = this.GetAncestor(node, "w:tc") as XmlElement;
+            if (container == null)
             {
-                table = this.GetAncestor(node, "w:hdr") as XmlElement;
+                container = this.GetAncestor(node, "w:hdr") as XmlElement;
             }
-            if (table == null)
+            if (container == null)
             {
-                table = this.GetAncestor(node, "w:ftr") as XmlElement;
-            }
-
-            if (table == null)
-            {
-                table = this.GetAncestor(node, "w:endnote") as XmlElement;
+                container = this.GetAncestor(node, "w:ftr") as XmlElement;
             }
 
-            if (table == null)
+            if (container == null)
             {
-                table = this.GetAncestor(node, "w:footnote") as XmlElement;
+                container = this.GetAncestor(node, "w:endnote") as XmlElement;
+            }
+
+            if (container == null)
+            {
+                container = this.GetAncestor(node, "w:footnote") as XmlElement;
             }
 
             // RemoveAll empties the node first, so the run check on the paragraph sees the content
             // already gone.
             node.RemoveAll();
-            if (table != null)
+            if (container != null)
             {
-                XmlNodeList paragraphs = table.SelectNodes(".//w:p", Namespaces.NamespaceManager);
+                XmlNodeList paragraphs = container.SelectNodes(".//w:p", Namespaces.NamespaceManager);
                 if (paragraphs.Count == 0)
                 {
-                    table.AppendChild(docx.CreateElement("w", "p", "http://schemas.openxmlformats.org/wordprocessingml/2006/main"));
+                    container.AppendChild(docx.CreateElement("w", "p", "http://schemas.openxmlformats.org/wordprocessingml/2006/main"));
                 }
                 // No run element left: remove the parent <w:p> element
                 else
@@ -3692,7 +3692,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 
                     pageSize = (pageSzNode as XmlElement).GetAttribute("h", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     if(!string.IsNullOrEmpty(pageSize))
-                        pageHigth = Convert.ToInt32(pageSize);
+                        pageHeight = Convert.ToInt32(pageSize);
                 }
 
                 XmlNode pageMarNode = docx.SelectSingleNode(".//w:sectPr/w:pgMar", Namespaces.NamespaceManager);
@@ -3805,15 +3805,15 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             }
 
             string returnValue = filter;
-            foreach (string Chr in new string[] { "~", "(", ")", "#", "\\", "/", "=", ">", "<", "+", "*", "%", "&", "|", "^", "'", "\"" })
+            foreach (string character in new string[] { "~", "(", ")", "#", "\\", "/", "=", ">", "<", "+", "*", "%", "&", "|", "^", "'", "\"" })
             {
-                if (Chr == "'")
+                if (character == "'")
                 {
-                    returnValue = returnValue.Replace(Chr, "'" + Chr);
+                    returnValue = returnValue.Replace(character, "'" + character);
                 }
                 else
                 {
-                    returnValue = returnValue.Replace(Chr, "[" + Chr + "]");
+                    returnValue = returnValue.Replace(character, "[" + character + "]");
                 }
             }
             return returnValue;

@@ -44,7 +44,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
         private Uri defaultHeader;
         private Boolean isDefaultHeaderSet = false;
         private Uri defaultFooter;
-        private Boolean isdefaultFooterSet = false;
+        private Boolean isDefaultFooterSet = false;
         private Uri firstPageHeader;
         private Boolean isFirstPageHeaderSet = false;
         private Uri firstPageFooter;
@@ -88,7 +88,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             set
             {
                 if (value == Contextex.DefaultFooter)
-                    isdefaultFooterSet = false;
+                    isDefaultFooterSet = false;
                 else if (value == Contextex.EvenPageFooter)
                     isEvenPageFooterSet = false;
                 else if (value == Contextex.FirstPageFooter)
@@ -136,10 +136,10 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                 // Header and footer URIs are looked up once and cached; set Invalidate to force a
                 // fresh lookup after the document part changes.
                 case Contextex.DefaultFooter:
-                    if (!isdefaultFooterSet)
+                    if (!isDefaultFooterSet)
                     {
                         defaultFooter = GetHeaderFooterURI(FOOTER, DEFAULT);
-                        isdefaultFooterSet = true;
+                        isDefaultFooterSet = true;
                     }
                     partUri = defaultFooter;
                     break;
