@@ -611,7 +611,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             XmlDocument docx = package.GetDocPart(partToProcess);
             // A part missing from the template is skipped silently.
             if (docx == null) return;
-            bool? isValid = this.ValidateDocx(docx);
+            this.ValidateDocx(docx);
 
             if (this.CancellationPending)
                 return;
@@ -873,13 +873,13 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     {
                         XmlNode headerNode = rootNode.SelectSingleNode(".//w:hdr", Namespaces.NamespaceManager);
                         if (headerNode != null)
-                            headerNode.AppendChild((XmlNode)headFootTable);
+                            headerNode.AppendChild(headFootTable);
                     }
                     else if (isFooter)
                     {
                         XmlNode footerNode = rootNode.SelectSingleNode(".//w:ftr", Namespaces.NamespaceManager);
                         if (footerNode != null)
-                            footerNode.AppendChild((XmlNode)headFootTable);
+                            footerNode.AppendChild(headFootTable);
                     }
                 }
 
@@ -902,12 +902,12 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     XmlElement tableProperties = docx.CreateElement("w", "tblPr", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     XmlElement tableStyle = docx.CreateElement("w", "tblStyle", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     tableStyle.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "TableGrid");
-                    tableProperties.AppendChild((XmlNode)tableStyle);
+                    tableProperties.AppendChild(tableStyle);
 
                     XmlElement tableWidthProperties = docx.CreateElement("w", "tblW", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     tableWidthProperties.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     tableWidthProperties.SetAttribute("type", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "auto");
-                    tableProperties.AppendChild((XmlNode)tableWidthProperties);
+                    tableProperties.AppendChild(tableWidthProperties);
 
 
                     XmlElement xmlTableBorders = docx.CreateElement("w", "tblBorders", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
@@ -917,51 +917,51 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     xmlTopBorder.SetAttribute("sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "18");
                     xmlTopBorder.SetAttribute("space", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlTopBorder.SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", borderColorList[0]);
-                    xmlTableBorders.AppendChild((XmlNode)xmlTopBorder);
+                    xmlTableBorders.AppendChild(xmlTopBorder);
 
                     XmlElement xmlLeftBorder = docx.CreateElement("w", "left", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     xmlLeftBorder.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "none");
                     xmlLeftBorder.SetAttribute("sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlLeftBorder.SetAttribute("space", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlLeftBorder.SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "auto");
-                    xmlTableBorders.AppendChild((XmlNode)xmlLeftBorder);
+                    xmlTableBorders.AppendChild(xmlLeftBorder);
 
                     XmlElement xmlBottomBorder = docx.CreateElement("w", "bottom", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     xmlBottomBorder.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "single");
                     xmlBottomBorder.SetAttribute("sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "18");
                     xmlBottomBorder.SetAttribute("space", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlBottomBorder.SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", borderColorList[1]);
-                    xmlTableBorders.AppendChild((XmlNode)xmlBottomBorder);
+                    xmlTableBorders.AppendChild(xmlBottomBorder);
 
                     XmlElement xmlRightBorder = docx.CreateElement("w", "right", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     xmlRightBorder.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "none");
                     xmlRightBorder.SetAttribute("sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlRightBorder.SetAttribute("space", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlRightBorder.SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "auto");
-                    xmlTableBorders.AppendChild((XmlNode)xmlRightBorder);
+                    xmlTableBorders.AppendChild(xmlRightBorder);
 
                     XmlElement xmlInsideHBorder = docx.CreateElement("w", "insideH", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     xmlInsideHBorder.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "none");
                     xmlInsideHBorder.SetAttribute("sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlInsideHBorder.SetAttribute("space", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlInsideHBorder.SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "auto");
-                    xmlTableBorders.AppendChild((XmlNode)xmlInsideHBorder);
+                    xmlTableBorders.AppendChild(xmlInsideHBorder);
 
                     XmlElement xmlInSideVBorder = docx.CreateElement("w", "insideV", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     xmlInSideVBorder.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "none");
                     xmlInSideVBorder.SetAttribute("sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlInSideVBorder.SetAttribute("space", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "0");
                     xmlInSideVBorder.SetAttribute("color", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "auto");
-                    xmlTableBorders.AppendChild((XmlNode)xmlInSideVBorder);
+                    xmlTableBorders.AppendChild(xmlInSideVBorder);
 
-                    tableProperties.AppendChild((XmlNode)xmlTableBorders);
-                    headFootTable.AppendChild((XmlNode)tableProperties);
+                    tableProperties.AppendChild(xmlTableBorders);
+                    headFootTable.AppendChild(tableProperties);
 
                     XmlElement tableGrid = docx.CreateElement("w", "tblGrid", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     XmlElement tableGridCol = docx.CreateElement("w", "gridCol", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     tableGridCol.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", tableSizeInCellSize);
-                    tableGrid.AppendChild((XmlNode)tableGridCol);
-                    headFootTable.AppendChild((XmlNode)tableGrid);
+                    tableGrid.AppendChild(tableGridCol);
+                    headFootTable.AppendChild(tableGrid);
 
                     //Create the <w:tr>
                     XmlElement tableRow = docx.CreateElement("w", "tr", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
@@ -971,8 +971,8 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     XmlElement tableCellWidth = docx.CreateElement("w", "tcW", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     tableCellWidth.SetAttribute("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", tableSizeInCellSize);
                     tableCellWidth.SetAttribute("type", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "dxa");
-                    tableCellProperties.AppendChild((XmlNode)tableCellWidth);
-                    tableCell.AppendChild((XmlNode)tableCellProperties);
+                    tableCellProperties.AppendChild(tableCellWidth);
+                    tableCell.AppendChild(tableCellProperties);
 
                     //create a <w:p> to contain the Header/Footer information
                     XmlElement paragraph = docx.CreateElement("w", "p", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
@@ -981,29 +981,29 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     //Create <w:pStyle> "Header"
                     XmlElement paragraphStyle = docx.CreateElement("w", "pStyle", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     paragraphStyle.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "Header");
-                    paragraphProperties.AppendChild((XmlNode)paragraphStyle);
+                    paragraphProperties.AppendChild(paragraphStyle);
 
                     XmlElement runProperties = docx.CreateElement("w", "rPr", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     XmlElement size = docx.CreateElement("w", "sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     // Font size is in half-points, so 2 gives a 1 pt line; the empty paragraph
                     // keeps the table as thin as possible.
                     size.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "2");
-                    runProperties.AppendChild((XmlNode)size);
+                    runProperties.AppendChild(size);
 
 
                     XmlElement symbolSize = docx.CreateElement("w", "szCs", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     symbolSize.SetAttribute("val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", "2");
-                    runProperties.AppendChild((XmlNode)symbolSize);
-                    paragraphProperties.AppendChild((XmlNode)runProperties);
+                    runProperties.AppendChild(symbolSize);
+                    paragraphProperties.AppendChild(runProperties);
 
-                    paragraph.AppendChild((XmlNode)paragraphProperties);
+                    paragraph.AppendChild(paragraphProperties);
 
-                    tableCell.AppendChild((XmlNode)paragraph);
+                    tableCell.AppendChild(paragraph);
 
-                    tableRow.AppendChild((XmlNode)tableCell);
+                    tableRow.AppendChild(tableCell);
 
                     // Add the row to the Header/Footer table
-                    headFootTable.AppendChild((XmlNode)tableRow);
+                    headFootTable.AppendChild(tableRow);
                 }
             }
 
@@ -2272,7 +2272,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     // Create new paragraph
                     var currParagraph = paragraph;
 
-                    paragraph = (XmlElement)(paragraph.Clone() as XmlElement);
+                    paragraph = paragraph.Clone() as XmlElement;
                     bool isFirst = true;
                     foreach (XmlNode wNode in paragraph.SelectNodes(".//w:t", Namespaces.NamespaceManager))
                     {
@@ -2285,7 +2285,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                         wNode.ParentNode.ParentNode.RemoveChild(wNode.ParentNode);
                     }
 
-                    wText = (XmlElement)(paragraph.SelectSingleNode(".//w:t", Namespaces.NamespaceManager) as XmlElement);
+                    wText = paragraph.SelectSingleNode(".//w:t", Namespaces.NamespaceManager) as XmlElement;
 
                     currParagraph.ParentNode.InsertAfter(paragraph, currParagraph);
                     replaceWith = replaceWith.Substring(replaceWith.IndexOf("\r\n") + 2);
@@ -2345,9 +2345,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             {
                 // Store the Image Filename here to make sure you delete it at the end of this function regardless if the replacement failed
                 FileInfo tempFile = null;
-                string xmlTagLookup = null;
-
-                xmlTagLookup = languageLookup.GetTranslation(find, language);
 
                 try
                 {
@@ -2421,23 +2418,21 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
                     XmlNode extent = node.SelectSingleNode(".//wp:extent", Namespaces.NamespaceManager);
                     if (extent != null)
                     {
-                        double width = System.Convert.ToDouble(((XmlElement)extent).Attributes["cx"].Value);
-                        double height = System.Convert.ToDouble(((XmlElement)extent).Attributes["cy"].Value);
                         // The template extent is the box to fit in; see
                         // FitImageToSizeWhilePreservingAspectRatio.
-                        Size size = this.FitImageToSizeWhilePreservingAspectRatio(new Size(Convert.ToInt32(((XmlElement)extent).Attributes["cx"].Value), Convert.ToInt32(((XmlElement)extent).Attributes["cy"].Value)), bitmap.Size);
+                        Size size = this.FitImageToSizeWhilePreservingAspectRatio(new Size(Convert.ToInt32(extent.Attributes["cx"].Value), Convert.ToInt32(extent.Attributes["cy"].Value)), bitmap.Size);
 
                         extent = node.SelectSingleNode(".//wp:extent", Namespaces.NamespaceManager);
                         if (extent != null)
                         {
-                            ((XmlElement)extent).Attributes["cx"].Value = size.Width.ToString();
-                            ((XmlElement)extent).Attributes["cy"].Value = size.Height.ToString();
+                            extent.Attributes["cx"].Value = size.Width.ToString();
+                            extent.Attributes["cy"].Value = size.Height.ToString();
                         }
                         extent = node.SelectSingleNode(".//a:ext", Namespaces.NamespaceManager);
                         if (extent != null)
                         {
-                            ((XmlElement)extent).Attributes["cx"].Value = size.Width.ToString();
-                            ((XmlElement)extent).Attributes["cy"].Value = size.Height.ToString();
+                            extent.Attributes["cx"].Value = size.Width.ToString();
+                            extent.Attributes["cy"].Value = size.Height.ToString();
                         }
                     }
 
@@ -2981,9 +2976,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             else
             {
                 System.IO.FileInfo tempFile = null;
-                string xmlTagLookup = null;
-
-                xmlTagLookup = languageLookup.GetTranslation(find, language);
 
                 try
                 {
@@ -3264,7 +3256,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             if (xmlTagTranslated == null)
                 return replaceWith;
 
-            Dictionary<string, object> request = new Dictionary<string, object>();
+            Dictionary<string, object> request;
             XmlNodeList nodes = repeatingNode.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager);
             if (nodes.Count <= 0)
                 return replaceWith;
@@ -3301,7 +3293,7 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             if (xmlTagTranslated == null)
                 return;
 
-            Dictionary<string, object> request = new Dictionary<string, object>();
+            Dictionary<string, object> request;
             XmlNodeList nodes = repeatingNode.SelectNodes(string.Format(SELECT_CUSTOM_XML_ELEMENT_STARTING_AT_CURRENT_NODE, xmlTagTranslated), Namespaces.NamespaceManager);
             if (nodes.Count <= 0)
                 return;
@@ -3406,8 +3398,8 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
             {
                 try
                 {
-                    string width = ((XmlElement)nodeExtents).Attributes["cx"].Value;
-                    string height = ((XmlElement)nodeExtents).Attributes["cy"].Value;
+                    string width = nodeExtents.Attributes["cx"].Value;
+                    string height = nodeExtents.Attributes["cy"].Value;
 
                     // Convert the extents from EMUs to pixels
                     int widthValue = Convert.ToInt32(width) / 9525;

@@ -62,8 +62,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 			//opens docx package
 			using (PackageHelper package = new PackageHelper(docxFileName))
 			{
-				LanguageLookup translator = new LanguageLookup(); 
-
 				//get core properties from package
 				XmlDocument xmlDoc = package.GetDocPart(PackageHelper.Contextex.DocumentCoreProperties);
 
@@ -98,8 +96,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 		{
 			try
 			{
-				LanguageLookup translator = new LanguageLookup();
-
 				//get core properties from package
 				XmlDocument xmlDoc = package.GetDocPart(PackageHelper.Contextex.DocumentCoreProperties);
 
@@ -137,8 +133,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 			{
 				try
 				{
-					LanguageLookup translator = new LanguageLookup();
-
 					// find all tags we need to insert page numbers to and insert them
 					XmlDocument xmlDoc = package.GetDocPart(PackageHelper.Contextex.Document);
 					// Selecting "/" gives the document node, so the relative ".//" searches below
@@ -331,7 +325,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 			}
 
 			// Reset package for modified part
-			new DocxProcessor();
 			package.SetPart(part, xmlDoc);
 		}
 

@@ -86,7 +86,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 		public void SetNullDocPart()
 		{
 			string filePath = @"..\..\UnitTesting\TestForNUnitDoNotEdit\empty.docx";
-			new Uri("/word/document.xml", UriKind.Relative);
 			
 			using (PackageHelper package = new PackageHelper(filePath))
 			{
@@ -99,7 +98,6 @@ namespace Selmetra.Thermography.SmartView.Reporting.Docx
 		public void GetDocPart()
 		{
 			string filePath = @"..\..\UnitTesting\TestForNUnitDoNotEdit\empty.docx";
-			new Uri("/word/document.xml", UriKind.Relative);
 			
 			using (PackageHelper package = new PackageHelper(filePath))
 			{
